@@ -1,0 +1,12 @@
+namespace evvoria.NetCoreServer.BleCmd
+{
+    enum InternalConnectStatus
+    {
+        InternalConnectStatusDisconnected,
+        InternalConnectStatusTryConnect,
+        InternalConnectStatusBLEConnectBeforeInfo,
+        InternalConnectStatusAfterGetOffset,
+        InternalConnectStatusAfterGetStorageSpace,
+        InternalConnectStatusReady,
+    }
+}

@@ -1,0 +1,72 @@
+using System;
+using System.Linq;
+using BribeDor;
+
+using WebSocketSharp;
+
+
+
+namespace evvoria
+{
+  internal class WSClient
+  {
+    public WSClient(ulong mac)
+    {
+      this.mac = mac;
+    }
+
+    public void sendPkt(byte[] pkt)
+    {
+      if(this.mWebSocket.IsAlive)
+        this.mWebSocket.Send(pkt);
+    }
+
+    public void disconnect()
+    {
+      if(this.mWebSocket.IsAlive)
+        this.mWebSocket.Close();
+    }
+
+    public void connect()
+    {
+      byte[] macBytes = (from x in BitConverter.GetBytes(mac).Take(6)
+                      select x).Reverse().ToArray<byte>();
+      mWebSocket = new WebSocket(_Util.WSServerPath);
+      this.mWebSocket.OnOpen += delegate(object sender, EventArgs e)
+      {
+        byte[] header = new byte[]
+        {
+                    171,
+                    186
+        };
+        byte[] bytes = (from x in header.Concat(macBytes)
+                        select x).ToArray<byte>();
+        this.mWebSocket.Send(bytes);
+      };
+      mWebSocket.OnMessage += delegate (object sender, MessageEventArgs e)
+      {
+        nint handle = System.Runtime.InteropServices.Marshal.AllocHGlobal(e.RawData.Length);
+        System.Runtime.InteropServices.Marshal.Copy(e.RawData, 0, handle, e.RawData.Length);
+        PenCtrl.Instance.NotifyDataDelegateImpl(this.mac, handle, e.RawData.Length);
+        System.Runtime.InteropServices.Marshal.FreeHGlobal(handle);
+        Console.WriteLine(e.Data);
+
+      };
+      this.mWebSocket.OnError += delegate(object sender, WebSocketSharp.ErrorEventArgs e)
+      {
+        string format = "[WebSocket Error] {0}";
+        Console.WriteLine(format, e.Message);
+      };
+      this.mWebSocket.OnClose += delegate(object sender, CloseEventArgs e)
+      {
+        string format = "[WebSocket Close ({0})] {1}";
+        Console.WriteLine(format, e.Code, e.Reason);
+      };
+      this.mWebSocket.Connect();
+    }
+
+    public WebSocket mWebSocket;
+
+    private ulong mac;
+  }
+}
