@@ -12,6 +12,8 @@ using BribeDor.Public;
 using BribeDor.Public.EvtStruct;
 using evvoria.NetCoreServer;
 using evvoria;
+using _Util = BribeDor.Util;
+using BleCmd = evvoria.NetCoreServer.BleCmd;
 
 namespace BribeDor
 {

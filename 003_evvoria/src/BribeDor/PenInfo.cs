@@ -1,3 +1,5 @@
+using _Util = BribeDor.Util;
+
 namespace BribeDor
 {
     internal class PenInfo

@@ -6,7 +6,7 @@ using System.Globalization;
 
 namespace BribeDor
 {
-    public class Util
+    public partial class Util
     {
         public static string LongMac2String(UInt64 mac)
         {

@@ -7,8 +7,6 @@ namespace evvoria
     using NetCoreServer;
     using System;
     using System.Collections.Generic;
-    using SSIDService;
-    using AFDatabase;
     using System.Linq;
     using System.IO;
     using AFAWifiPlayerActionType = BribeDor.Public.ActStructure.AFAWifiPlayer.AFAWifiPlayerActionType;

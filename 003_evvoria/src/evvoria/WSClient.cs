@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using BribeDor;
+using _Util = BribeDor.Util;
 
 using WebSocketSharp;
 

@@ -6,14 +6,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
-using TStudy;
-using TStudy.DB;
-using TStudy.DigitalPen;
-using TStudy.DigitalPen.Dot;
-using TStudy.DigitalPen.Hardware;
-using TStudy.DigitalPen.Logic;
-using TStudy.DigitalPen.Mobile;
-using TStudy.Model;
 
 namespace norreno.Code
 {
@@ -111,6 +103,10 @@ namespace norreno.Code
 
         public async Task summaryMsgLogic(kfkServer server, string value, List<string> valueList)
         {
+            foreach (var message in valueList ?? new List<string> { value })
+            {
+                await MsgChannel.Writer.WriteAsync(message);
+            }
         }
 
 

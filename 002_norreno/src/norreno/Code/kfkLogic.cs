@@ -4,14 +4,6 @@ using System.Threading.Tasks;
 
 using Newtonsoft.Json;
 
-using TStudy;
-using TStudy.DB;
-using TStudy.Model;
-using TStudy.DigitalPen;
-using TStudy.DigitalPen.Hardware;
-using TStudy.DigitalPen.Dot;
-using TStudy.DigitalPen.Logic;
-using TStudy.DigitalPen.Mobile;
 using Newtonsoft.Json.Linq;
 using Confluent.Kafka;
 

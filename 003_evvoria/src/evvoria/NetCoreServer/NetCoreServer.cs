@@ -6,8 +6,8 @@ using System.Linq;
 using evvoria;
 using System.Threading;
 using System.IO;
-using AFDatabase;
 using BribeDor;
+using _Util = BribeDor.Util;
 
 namespace evvoria.NetCoreServer
 {
