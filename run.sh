@@ -29,11 +29,11 @@ redis-cli -h 127.0.0.1 -p 6379 ping >/dev/null 2>&1 || redis-server --bind 127.0
 dotnet build norreno.csproj -v q -nologo | grep -E "error|Error" || true
 dotnet build tests/norreno.Tests.csproj -v q -nologo | grep -E "error|Error" || true
 
-# Kafka stand-in (stubs/kafka)
+# Kafka stand-in (stubs/kafka) on the port of KafkaServerUrl
 if ! (exec 3<>/dev/tcp/127.0.0.1/9092) 2>/dev/null; then
-    bash stubs/kafka/build.sh bin
+    bash stubs/kafka/build.sh bin >/dev/null
     (nohup bin/kafkastub 9092 bin/Debug/net48/librdkafka.so >/tmp/kafkastub.log 2>&1 &)
-    sleep 1
+    for i in $(seq 20); do (exec 3<>/dev/tcp/127.0.0.1/9092) 2>/dev/null && break; sleep 0.5; done
 fi
 
 case "$1" in
