@@ -13,7 +13,7 @@ namespace norreno.Tests
     [CollectionDefinition("program")]
     public class ProgramCollection : ICollectionFixture<ProgramFixture> { }
 
-    public class ProgramFixture
+    public class ProgramFixture : IDisposable
     {
         public static readonly StringWriter Log = new StringWriter();
         public static Form1 Form;
@@ -23,9 +23,19 @@ namespace norreno.Tests
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
             Console.SetOut(TextWriter.Synchronized(Log));
             DemoServerUtil.Util.registerExitCallback();
-            Form = new Form1();
-            Form.Show();
-            Application.DoEvents();
+            var ui = new Thread(() => { Form = new Form1(); Application.Run(Form); }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            WaitLog("USB pen service", 60000);
+        }
+
+        /// <summary>
+        /// Closes the window as a user does, and stops the pen-data consumer, so that the test domain can unload.
+        /// </summary>
+        public void Dispose()
+        {
+            norreno.Code.kfkLogic.GetKfkServer(norreno.Code.kfkLogic.PenDataTopic).ConsumerCancelToken?.Cancel();
+            Form.Invoke(new Action(Form.Close));
         }
 
         /// <summary>

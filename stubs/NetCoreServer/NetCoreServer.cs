@@ -39,7 +39,7 @@ namespace NetCoreServer
                 return false;
             byte[] data = new byte[size];
             Array.Copy(buffer, offset, data, 0, size);
-            behavior.Socket.SendAsync(data, null);
+            behavior.Socket.Send(data);
             return true;
         }
 

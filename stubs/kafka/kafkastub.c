@@ -6,7 +6,7 @@
  * through this forwarder after bootstrap.
  *
  * Build: gcc -O2 -Wall -o kafkastub kafkastub.c -ldl -lpthread      (or: ./build.sh <outdir> [<librdkafka.so>])
- * Run:   kafkastub <listen-port> <path-to-librdkafka.so>     (stops on SIGTERM/SIGINT)
+ * Run:   kafkastub <listen-port> <path-to-librdkafka.so> [topic...]     (stops on SIGTERM/SIGINT)
  */
 #include <arpa/inet.h>
 #include <dlfcn.h>
@@ -87,7 +87,7 @@ static void *acceptor(void *arg)
 
 int main(int argc, char **argv)
 {
-    if (argc != 3) { fprintf(stderr, "usage: %s <listen-port> <path-to-librdkafka.so>\n", argv[0]); return 2; }
+    if (argc < 3) { fprintf(stderr, "usage: %s <listen-port> <path-to-librdkafka.so> [topic...]\n", argv[0]); return 2; }
     int port = atoi(argv[1]);
     if (port <= 0 || port > 65535) die("bad listen port");
 
@@ -107,6 +107,7 @@ int main(int argc, char **argv)
     void *(*cluster_new)(void *, int) = sym(lib, "rd_kafka_mock_cluster_new");
     const char *(*bootstraps)(void *) = sym(lib, "rd_kafka_mock_cluster_bootstraps");
     void (*set_host_port)(void *, int32_t, const char *, int) = sym(lib, "rd_kafka_mock_broker_set_host_port");
+    int (*topic_create)(void *, const char *, int, int) = sym(lib, "rd_kafka_mock_topic_create");
     void (*cluster_destroy)(void *) = sym(lib, "rd_kafka_mock_cluster_destroy");
     void (*kafka_destroy)(void *) = sym(lib, "rd_kafka_destroy");
 
@@ -122,6 +123,8 @@ int main(int argc, char **argv)
     const char *colon = strrchr(bs, ':');
     if (!colon || (target_port = atoi(colon + 1)) <= 0) die("cannot parse mock bootstraps");
     set_host_port(mc, 1, "127.0.0.1", port);       /* Metadata points clients back at us */
+    for (int i = 3; i < argc; i++)                  /* topics that exist before any client subscribes */
+        topic_create(mc, argv[i], 1, 1);
 
     int one = 1, lfd = socket(AF_INET, SOCK_STREAM, 0);
     struct sockaddr_in a = { .sin_family = AF_INET, .sin_port = htons(port) };

@@ -71,7 +71,7 @@ namespace norreno
                 if (!ExtClass.IsEmpty(KafkaDataSummaryTopic))
                     kfkLogic.ServerList[KafkaDataSummaryTopic] = new kfkServer(KafkaDataSummaryTopic, this, null, false, false);
                 channelService.start();
-                Task.Run(() => kfkLogic.InitConsumer(kfkLogic.PenDataTopic));
+                Task.Run(() => kfkLogic.InitConsumer(kfkLogic.PenDataTopic)).ContinueWith(t => WriteActionLog("kafka consumer ended: " + t.Exception?.GetBaseException().Message, "kafka", "none", "error"));
                 return "Kafka topics registered: " + string.Join(",", kfkLogic.ServerList.Keys) + "; consumer started on " + kfkLogic.PenDataTopic;
             });
             Run("笔服务", () =>
@@ -85,13 +85,7 @@ namespace norreno
             });
             foreach (string mac in NH.GetAppSetting("RelayPenMacs").Split(',').Where(m => !m.IsEmpty()))
             {
-                Run("中继笔", () =>
-                {
-                    WSClient client = new WSClient(Util.StringMac2Long(mac.Trim()));
-                    PenCtrl.Instance.relayClients[Util.StringMac2Long(mac.Trim())] = client;
-                    client.connect();
-                    return "Relay pen " + mac + " connected to " + Util.WSServerPath;
-                });
+                Run("中继笔", () => { ConnectRelayPen(Util.StringMac2Long(mac.Trim())); return "Relay pen " + mac + " connecting to " + Util.WSServerPath; });
             }
             Run("USB笔", () =>
             {
@@ -100,6 +94,17 @@ namespace norreno
                     return "USB pen service: no licence";
                 return "USB pen service: " + hid.Start();
             });
+        }
+
+        /// <summary>
+        /// 中继笔: 经 WSServerPath 连接
+        /// </summary>
+        internal static WSClient ConnectRelayPen(ulong mac)
+        {
+            WSClient client = new WSClient(mac);
+            PenCtrl.Instance.relayClients[mac] = client;
+            client.connect();
+            return client;
         }
 
         private void Run(string part, Func<string> start)
