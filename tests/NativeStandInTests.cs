@@ -1,0 +1,33 @@
+using System.Diagnostics;
+using DrateRo.HID;
+using Xunit;
+
+namespace norreno.Tests
+{
+    [Collection("program")]
+    public class NativeStandInTests
+    {
+        [Fact]
+        public void UsbPenServiceRefusesEveryLicence()
+        {
+            Assert.Contains("USB pen service: no licence", ProgramFixture.Log.ToString());
+            DigitalPenHID hid = DigitalPenHID.GetInstance(new sbyte[] { 1, 2, 3 });
+            Assert.Equal(ERROR_CODE.ERROR_LICENSE_VALIDATION_FAILED, hid.Start());
+            hid.Stop();
+        }
+
+        [Fact]
+        public void ConsoleCloseFreesThePenSdk()
+        {
+            var program = Process.Start(new ProcessStartInfo("mono", "norreno.exe") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            var output = new System.Text.StringBuilder();
+            program.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            program.BeginOutputReadLine();
+            program.BeginErrorReadLine();
+            for (int i = 0; i < 600 && !output.ToString().Contains("USB pen service"); i++) System.Threading.Thread.Sleep(50);
+            Process.Start("kill", "-HUP " + program.Id).WaitForExit();
+            Assert.True(program.WaitForExit(20000));
+            Assert.Contains("AFAP_free", output.ToString());
+        }
+    }
+}
