@@ -21,7 +21,7 @@ namespace norreno.Tests
             return pen;
         }
 
-        static int count(string text) => ProgramFixture.Log.ToString().Split('\n').Count(l => l.Contains(text));
+        static int count(string text) => ProgramFixture.Text.Split('\n').Count(l => l.Contains(text));
 
         [Fact]
         public void DownloadSavesTheRecordingAndTimesOutOnAStall()
@@ -32,7 +32,7 @@ namespace norreno.Tests
             pen.AddRecording(3, recording);
             PenCtrl.Instance.AFAP_RequestRecorderInfo("A1:B2:C3:D4:00:11", 3, 2);
             Assert.True(ProgramFixture.WaitLog("A1:B2:C3:D4:00:11 MediaPlayerEventRecorderDownloadFile state=0 bytes=10000 saved "));
-            string line = ProgramFixture.Log.ToString().Split('\n').First(l => l.Contains("A1:B2:C3:D4:00:11 MediaPlayerEventRecorderDownloadFile"));
+            string line = ProgramFixture.Text.Split('\n').First(l => l.Contains("A1:B2:C3:D4:00:11 MediaPlayerEventRecorderDownloadFile"));
             Assert.Equal(recording, File.ReadAllBytes(line.Substring(line.IndexOf("saved ") + 6).Trim()));
 
             Func<int> blocksSent = () => pen.Sent.Count(f => f[0] == 0x0B && f[1] == (byte)Recorder.AFAWifiRecorderActionRecordReadFile);
@@ -87,8 +87,8 @@ namespace norreno.Tests
             byte[] firmware = Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray();
             Assert.Equal(0, PenCtrl.Instance.AFAP_UpdateFirmware("A1:B2:C3:D4:00:14", firmware));
             Assert.True(ProgramFixture.WaitLog("A1:B2:C3:D4:00:14 OTA BlocksWriteDone 100%"));
-            Assert.Contains("A1:B2:C3:D4:00:14 OTA WokringModeChanged", ProgramFixture.Log.ToString());
-            Assert.Contains("A1:B2:C3:D4:00:14 OTA Transfering 33%", ProgramFixture.Log.ToString());
+            Assert.Contains("A1:B2:C3:D4:00:14 OTA WokringModeChanged", ProgramFixture.Text);
+            Assert.Contains("A1:B2:C3:D4:00:14 OTA Transfering 33%", ProgramFixture.Text);
             Assert.Equal(firmware, pen.OtaBytes);
             Assert.Equal(0, pen.Mode);
         }

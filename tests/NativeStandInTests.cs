@@ -10,7 +10,7 @@ namespace norreno.Tests
         [Fact]
         public void UsbPenServiceRefusesEveryLicence()
         {
-            Assert.Contains("USB pen service: no licence", ProgramFixture.Log.ToString());
+            Assert.Contains("USB pen service: no licence", ProgramFixture.Text);
             DigitalPenHID hid = DigitalPenHID.GetInstance(new sbyte[] { 1, 2, 3 });
             Assert.Equal(ERROR_CODE.ERROR_LICENSE_VALIDATION_FAILED, hid.Start());
             hid.Stop();

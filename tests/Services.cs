@@ -15,13 +15,19 @@ namespace norreno.Tests
 
     public class ProgramFixture : IDisposable
     {
-        public static readonly StringWriter Log = new StringWriter();
+        static readonly StringWriter log = new StringWriter();
+        static readonly TextWriter console = TextWriter.Synchronized(log);
+
+        /// <summary>
+        /// What the program has written to the console so far.
+        /// </summary>
+        public static string Text { get { lock (console) return log.ToString(); } }
         public static Form1 Form;
 
         public ProgramFixture()
         {
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
-            Console.SetOut(TextWriter.Synchronized(Log));
+            Console.SetOut(console);
             DemoServerUtil.Util.registerExitCallback();
             var ui = new Thread(() => { Form = new Form1(); Application.Run(Form); }) { IsBackground = true };
             ui.SetApartmentState(ApartmentState.STA);
@@ -45,7 +51,7 @@ namespace norreno.Tests
         {
             for (int t = 0; t < ms; t += 50)
             {
-                if (Log.ToString().Contains(text))
+                if (Text.Contains(text))
                     return true;
                 Thread.Sleep(50);
             }

@@ -11,7 +11,7 @@ namespace norreno.Tests
         [Fact]
         public void StartSetsEachPartGoing()
         {
-            string log = ProgramFixture.Log.ToString();
+            string log = ProgramFixture.Text;
             Assert.Contains("DB bound: norreno", log);
             Assert.Contains("Redis connected: True", log);
             Assert.Contains("Kafka topics registered: penData,penDataSummary; consumer started on penData", log);
