@@ -17,7 +17,6 @@ namespace BribeDor.Public.EvtStruct
         public byte type;
         public uint page;
 
-        public const int Size = 15;
 
         public static AFEDot_ Read(BinaryReader br)
         {
