@@ -17,7 +17,6 @@ namespace BribeDor.Public.EvtStruct
         public byte type;
         public uint page;
 
-
         public static AFEDot_ Read(BinaryReader br)
         {
             return new AFEDot_ { X = br.ReadInt32(), Y = br.ReadInt32(), force = br.ReadUInt16(), type = br.ReadByte(), page = br.ReadUInt32() };
