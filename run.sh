@@ -32,7 +32,7 @@ dotnet build tests/norreno.Tests.csproj -v q -nologo | grep -E "error|Error" || 
 # Kafka stand-in (stubs/kafka) on the port of KafkaServerUrl; the tests start from a new one
 if [ "$1" = test ]; then pkill -f "bin/kafkastub 9092" && sleep 0.5 || true; fi
 if ! (exec 3<>/dev/tcp/127.0.0.1/9092) 2>/dev/null; then
-    bash stubs/kafka/build.sh bin >/dev/null
+    gcc -O2 -Wall -o bin/kafkastub stubs/kafka/kafkastub.c -ldl -lpthread
     (nohup bin/kafkastub 9092 bin/Debug/net48/librdkafka.so penData penDataSummary >/tmp/kafkastub.log 2>&1 &)
     for i in $(seq 20); do (exec 3<>/dev/tcp/127.0.0.1/9092) 2>/dev/null && break; sleep 0.5; done
 fi

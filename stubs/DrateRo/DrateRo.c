@@ -9,7 +9,7 @@
  * called. Every entry point tolerates a NULL handle.
  *
  * Build: gcc -shared -fPIC -O2 -Wall -Wextra -o libDrateRo.so DrateRo.c
- * (or ./build.sh OUTDIR). Mono finds it through
+ * (norreno.csproj builds it next to the exe). Mono finds it through
  * <dllmap dll="DrateRo.dll" target="libDrateRo.so"/>.
  *
  * All entry points are cdecl. Marshalling notes (matching the C# side):

@@ -5,7 +5,7 @@
  * The mock broker is told to advertise 127.0.0.1:<listen-port> in Metadata, so clients keep talking
  * through this forwarder after bootstrap.
  *
- * Build: gcc -O2 -Wall -o kafkastub kafkastub.c -ldl -lpthread      (or: ./build.sh <outdir> [<librdkafka.so>])
+ * Build: gcc -O2 -Wall -o kafkastub kafkastub.c -ldl -lpthread      (run.sh builds it in bin/)
  * Run:   kafkastub <listen-port> <path-to-librdkafka.so> [topic...]     (stops on SIGTERM/SIGINT)
  */
 #include <arpa/inet.h>

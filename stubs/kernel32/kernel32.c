@@ -10,7 +10,7 @@
  *   <dllmap dll="kernel32.dll" target="libkernel32stub.so"/>
  *
  * Build: gcc -shared -fPIC -O2 -Wall -Wextra -pthread -o libkernel32stub.so kernel32.c
- * (or ./build.sh OUTDIR).
+ * (norreno.csproj builds it next to the exe).
  *
  * Behaviour: add=TRUE registers the callback, add=FALSE removes it. The first
  * registration installs a SIGHUP handler (the Unix "console closed") and
