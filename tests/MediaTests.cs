@@ -13,22 +13,12 @@ namespace norreno.Tests
     [Collection("program")]
     public class MediaTests
     {
-        static Pen connect(ulong mac)
-        {
-            var pen = new Pen(mac);
-            pen.Connect("ws://127.0.0.1:8181");
-            Assert.True(ProgramFixture.WaitLog(BribeDor.Util.LongMac2String(mac) + " offline task ready"));
-            return pen;
-        }
-
-        static int count(string text) => ProgramFixture.Text.Split('\n').Count(l => l.Contains(text));
-
         [Fact]
         public void DownloadSavesTheRecordingAndTimesOutOnAStall()
         {
             ulong mac = 0xA1B2C3D40011;
             byte[] recording = Enumerable.Range(0, 10000).Select(i => (byte)(i * 7)).ToArray();
-            Pen pen = connect(mac);
+            Pen pen = PenTests.connect(mac, 0);
             pen.AddRecording(3, recording);
             PenCtrl.Instance.AFAP_RequestRecorderInfo("A1:B2:C3:D4:00:11", 3, 2);
             Assert.True(ProgramFixture.WaitLog("A1:B2:C3:D4:00:11 MediaPlayerEventRecorderDownloadFile state=0 bytes=10000 saved "));
@@ -46,7 +36,7 @@ namespace norreno.Tests
         [Fact]
         public void PlayAndMissingRecordings()
         {
-            Pen pen = connect(0xA1B2C3D40012);
+            Pen pen = PenTests.connect(0xA1B2C3D40012, 0);
             pen.AddRecording(1, new byte[5000]);
             PenCtrl.Instance.AFAP_RequestRecorderInfo("A1:B2:C3:D4:00:12", 1, 1);
             Assert.True(ProgramFixture.WaitLog("A1:B2:C3:D4:00:12 MediaPlayerEventPlayerPlay state=0"));
@@ -60,7 +50,7 @@ namespace norreno.Tests
         public void EachResultReachesItsEvent()
         {
             const string mac = "A1:B2:C3:D4:00:13";
-            Pen pen = connect(0xA1B2C3D40013);
+            Pen pen = PenTests.connect(0xA1B2C3D40013, 0);
             pen.AddRecording(1, new byte[100]);
             PenCtrl.Instance.AFAP_RequestPlayer(mac, Player.AFAWifiPlayerActionTypeCHANGEVOL, 5);
             PenCtrl.Instance.AFAP_RequestPlayer(mac, Player.AFAWifiPlayerActionTypeGETVOL, 0);
@@ -77,13 +67,13 @@ namespace norreno.Tests
             Thread.Sleep(300);
             foreach (string e in new[] { "PlayerChangeVolume state=5", "PlayerGetVolume state=5", "PlayerPlay state=0", "PlayerPause", "PlayerGetStatus state=2", "PlayerResume", "PlayerStop",
                 "RecorderFileCnt state=1", "RecorderStart", "RecorderGetStatus state=1", "RecorderStop", "RecorderSetMaxDuration", "RecorderGetMaxDuration state=90", "RecorderSetAllowBtnRecord", "RecorderGetAllowBtnRecord state=0", "RecorderErase" })
-                Assert.Equal(1, count(mac + " MediaPlayerEvent" + e));
+                Assert.Equal(1, ProgramFixture.CountLog(mac + " MediaPlayerEvent" + e));
         }
 
         [Fact]
         public void FirmwareUpdateSwitchesModeAndSendsTheFile()
         {
-            Pen pen = connect(0xA1B2C3D40014);
+            Pen pen = PenTests.connect(0xA1B2C3D40014, 0);
             byte[] firmware = Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray();
             Assert.Equal(0, PenCtrl.Instance.AFAP_UpdateFirmware("A1:B2:C3:D4:00:14", firmware));
             Assert.True(ProgramFixture.WaitLog("A1:B2:C3:D4:00:14 OTA BlocksWriteDone 100%"));

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -45,17 +46,27 @@ namespace norreno.Tests
         }
 
         /// <summary>
-        /// Waits until the log holds the text (written from another thread).
+        /// Waits until the condition holds (it is met on another thread).
         /// </summary>
-        public static bool WaitLog(string text, int ms = 10000)
+        public static bool Until(Func<bool> ok, int ms = 20000)
         {
             for (int t = 0; t < ms; t += 50)
             {
-                if (Text.Contains(text))
+                if (ok())
                     return true;
                 Thread.Sleep(50);
             }
             return false;
         }
+
+        /// <summary>
+        /// Waits until the log holds the text.
+        /// </summary>
+        public static bool WaitLog(string text, int ms = 10000) => Until(() => Text.Contains(text), ms);
+
+        /// <summary>
+        /// How many lines of the log hold the text.
+        /// </summary>
+        public static int CountLog(string text) => Text.Split('\n').Count(l => l.Contains(text));
     }
 }
