@@ -29,8 +29,8 @@ redis-cli -h 127.0.0.1 -p 6379 ping >/dev/null 2>&1 || redis-server --bind 127.0
 dotnet build norreno.csproj -v q -nologo | grep -E "error|Error" || true
 dotnet build tests/norreno.Tests.csproj -v q -nologo | grep -E "error|Error" || true
 
-# Kafka stand-in (stubs/kafka) on the port of KafkaServerUrl; the tests start from a new one
-if [ "$1" = test ]; then pkill -f "bin/kafkastub 9092" && sleep 0.5 || true; fi
+# Kafka stand-in (stubs/kafka) on the port of KafkaServerUrl; each run starts from a new one
+pkill -f "bin/kafkastub 9092" && sleep 0.5 || true
 if ! (exec 3<>/dev/tcp/127.0.0.1/9092) 2>/dev/null; then
     gcc -O2 -Wall -o bin/kafkastub stubs/kafka/kafkastub.c -ldl -lpthread
     (nohup bin/kafkastub 9092 bin/Debug/net48/librdkafka.so penData penDataSummary >/tmp/kafkastub.log 2>&1 &)
