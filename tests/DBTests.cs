@@ -16,6 +16,12 @@ namespace norreno.Tests
             public string name { get; set; }
         }
 
+        public class TypedRow
+        {
+            public int? id { get; set; }
+            public DayOfWeek day { get; set; }
+        }
+
         public DBTests()
         {
             DBCase.BindGlobalDBCase();
@@ -31,6 +37,11 @@ namespace norreno.Tests
             List<JObject> list = DBHelper.GetList("SELECT * FROM t_test WHERE id IN (@p0, @p1) ORDER BY id", NH.getParam(new string[] { "1", "2" }));
             Assert.Equal(new[] { "a", "b" }, list.ConvertAll(j => (string)j["name"]));
             Assert.Equal("b", DBHelper.GetList<Row>("SELECT * FROM t_test ORDER BY id")[1].name);
+            Assert.Equal(2, DBHelper.GetJArray("SELECT * FROM t_test WHERE id IN (@p0, @p1)", NH.getParam(new int[] { 1, 2 })).Count);
+            TypedRow typed = DBHelper.GetList<TypedRow>("SELECT id, 3 AS day FROM t_test ORDER BY id")[1];
+            Assert.Equal(2, typed.id);
+            Assert.Equal(DayOfWeek.Wednesday, typed.day);
+            Assert.Equal(DayOfWeek.Friday, DBCase.dbCase.GetObj<TypedRow>("SELECT 'Friday' AS day").day);
             Assert.Equal(2, (int)DBHelper.GetJObject("SELECT * FROM t_test WHERE name = @p0", NH.getParam("b"))["id"]);
             Assert.Equal("a", DBHelper.GetStr("SELECT name FROM t_test WHERE id = @p0", NH.getParam(1)));
             Assert.Equal("", DBHelper.GetStr("SELECT name FROM t_test WHERE id = 99"));
@@ -53,6 +64,13 @@ namespace norreno.Tests
             ex = Assert.Throws<EX>(() => DBHelper.TransRunQuery(new List<DcTrans> { new DcTrans("DELETE FROM t_test WHERE id = 10"), trans }));
             Assert.Equal("[1]没有更新", ex.Message);
             Assert.Equal("2", DBHelper.GetStr("SELECT COUNT(*) FROM t_test"));
+        }
+
+        [Fact]
+        public void UnboundDefaultInstanceIsShared()
+        {
+            DBCase.DBFunc = null;
+            Assert.Same(DBCase.dbCase, DBCase.dbCase);
         }
 
         [Fact]

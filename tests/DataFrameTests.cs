@@ -29,6 +29,9 @@ namespace norreno.Tests
             byte[] mask = { 1, 2, 3, 4 };
             byte[] frame = new byte[] { 0x81, (byte)(0x80 | text.Length) }.Concat(mask).Concat(text.Select((b, i) => (byte)(b ^ mask[i % 4]))).ToArray();
             Assert.Equal("你好 pen", new DataFrame(frame).Text);
+
+            byte[] firstBuffer = new DataFrame(new string('x', 300)).GetBytes().Take(4 + 100).ToArray();
+            Assert.Equal(new string('x', 100), new DataFrame(firstBuffer).Text);
         }
     }
 }

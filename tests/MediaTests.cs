@@ -44,6 +44,10 @@ namespace norreno.Tests
             Assert.True(ProgramFixture.WaitLog("A1:B2:C3:D4:00:12 MediaPlayerEventPlayErrorInfo state=9"));
             PenCtrl.Instance.AFAP_RequestRecorderInfo("A1:B2:C3:D4:00:12", 9, 2);
             Assert.True(ProgramFixture.WaitLog("A1:B2:C3:D4:00:12 MediaPlayerEventDownloadErrorInfo state=9"));
+
+            pen.FrameReceived += f => { if (f[0] == 0x8A) pen.Send(new byte[] { 0x0B, (byte)Recorder.AFAWifiRecorderActionGetInfoByIdx, 0, 0, 0, 0 }); };
+            PenCtrl.Instance.AFAP_RequestRecorderInfo("A1:B2:C3:D4:00:12", 1, 1);
+            Assert.True(ProgramFixture.WaitLog("A1:B2:C3:D4:00:12 MediaPlayerEventPlayErrorInfo state=0"));
         }
 
         [Fact]

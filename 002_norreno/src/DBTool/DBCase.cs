@@ -29,7 +29,7 @@ namespace DBTool
             {
                 if (DBFunc == null)
                 {
-                    return new DBCase();
+                    BindGlobalDBCase();
                 }
                 return DBFunc();
             }
@@ -254,7 +254,8 @@ namespace DBTool
                         {
                             if (!(reader[i] is DBNull))
                             {
-                                pi.SetValue(obj, Convert.ChangeType(reader[i], pi.PropertyType), null);
+                                Type t = Nullable.GetUnderlyingType(pi.PropertyType) ?? pi.PropertyType;
+                                pi.SetValue(obj, t.IsEnum ? Enum.Parse(t, reader[i].ToString()) : Convert.ChangeType(reader[i], t), null);
                             }
                         }
                     }
@@ -405,7 +406,8 @@ namespace DBTool
                         {
                             if (!(reader[i] is DBNull))
                             {
-                                pi.SetValue(obj, Convert.ChangeType(reader[i], pi.PropertyType), null);
+                                Type t = Nullable.GetUnderlyingType(pi.PropertyType) ?? pi.PropertyType;
+                                pi.SetValue(obj, t.IsEnum ? Enum.Parse(t, reader[i].ToString()) : Convert.ChangeType(reader[i], t), null);
                             }
                         }
                     }

@@ -132,10 +132,10 @@ namespace PublicTool
                 }
                 if (value[i].GetType().IsArray)
                 {//如果是一个数组则一个参数对应一个数组元素
-                    object[] vv = value[i] as object[];
+                    Array vv = (Array)value[i];
                     for (int ii = 0; ii < vv.Length; ii++)
                     {
-                        list.Add(new DcParam("", vv[ii]));
+                        list.Add(new DcParam("", vv.GetValue(ii)));
                     }
                     continue;
                 }
@@ -180,7 +180,7 @@ namespace PublicTool
                 System.Text.StringBuilder sb = new System.Text.StringBuilder(strlength);
                 foreach (byte bb in b)
                 {
-                    sb.Append(c[bb % (c.Length - 1)]);
+                    sb.Append(c[bb % c.Length]);
                 }
                 reslist.Add(sb.ToString());
             }
@@ -202,7 +202,7 @@ namespace PublicTool
                 System.Text.StringBuilder sb = new System.Text.StringBuilder(strlength);
                 foreach (byte bb in b)
                 {
-                    sb.Append(chars[bb % (chars.Length - 1)]);
+                    sb.Append(chars[bb % chars.Length]);
                 }
                 reslist.Add(sb.ToString());
             }

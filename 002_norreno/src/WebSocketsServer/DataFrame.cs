@@ -32,26 +32,26 @@ namespace WebSocketsServer
             //处理Content
             if (_extend.Length == 0)
             {
-                _content = new byte[(int)_header.Length];
+                _content = new byte[Math.Min((int)_header.Length, buffer.Length - _extend.Length - _mask.Length - 2)];
                 Buffer.BlockCopy(buffer, _extend.Length + _mask.Length + 2, _content, 0, _content.Length);
             }
             else if (_extend.Length == 2)
             {
                 Int32 len = _extend[0] * 256 + _extend[1];
-                _content = new byte[len];
-                Buffer.BlockCopy(buffer, _extend.Length + _mask.Length + 2, _content, 0, len > 102400 ? 102400 : len);
+                _content = new byte[Math.Min(len, buffer.Length - _extend.Length - _mask.Length - 2)];
+                Buffer.BlockCopy(buffer, _extend.Length + _mask.Length + 2, _content, 0, _content.Length);
             } 
             //处理长度
             else
             {
                 long len = 0;
-                int n = 1;
+                long n = 1;
                 for (int i = 7; i >= 0; i--)
                 {
                     len += _extend[i] * n;
                     n *= 256;
                 }
-                _content = new byte[len];
+                _content = new byte[Math.Min(len, buffer.Length - _extend.Length - _mask.Length - 2)];
                 Buffer.BlockCopy(buffer, _extend.Length + _mask.Length + 2, _content, 0, _content.Length);
             }
             //解密数据

@@ -58,6 +58,7 @@ namespace norreno
             {
                 EX.Error("请求数据格式错误,不是正确的JSON格式");
             }
+            EX.Error(everything is JArray, "API调用失败！传入参数格式错误，参数须为JSON对象！[" + postString + "]");
 
 
             object[] parms = new object[paraminfo.Length];

@@ -153,9 +153,9 @@ namespace BribeDor
                 FOREIGN KEY (deviceId) REFERENCES devices(id)
             );");
 
-            SQLiteCommand cmd = new SQLiteCommand("SELECT * FROM devices WHERE mac = @mac", connection);
+            using SQLiteCommand cmd = new SQLiteCommand("SELECT * FROM devices WHERE mac = @mac", connection);
             cmd.Parameters.AddWithValue("@mac", Util.LongMac2String(longmac));
-            SQLiteDataReader reader = cmd.ExecuteReader();
+            using SQLiteDataReader reader = cmd.ExecuteReader();
             if (reader.HasRows) {
                 while (reader.Read())
                 {
@@ -177,7 +177,7 @@ namespace BribeDor
             }
             else
             {
-               SQLiteCommand insertCommand = new SQLiteCommand("INSERT INTO devices (mac) VALUES (@mac); SELECT last_insert_rowid();", connection);
+               using SQLiteCommand insertCommand = new SQLiteCommand("INSERT INTO devices (mac) VALUES (@mac); SELECT last_insert_rowid();", connection);
                insertCommand.Parameters.AddWithValue("@mac", Util.LongMac2String(longmac));
                dvId = Convert.ToInt32(insertCommand.ExecuteScalar());
                dbOnlineOffset = 0;
@@ -868,7 +868,7 @@ namespace BribeDor
                         if (off < 0) off = 0;
                         if (qEntitySectionCollection.Count == 0)
                         {
-                            off = dbOnlineOffset - (overlayCnt - dbOverlayCnt);
+                            off = Math.Max(0, dbOnlineOffset - (overlayCnt - dbOverlayCnt));
                         }
                         else
                         {

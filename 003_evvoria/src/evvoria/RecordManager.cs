@@ -135,6 +135,10 @@ namespace evvoria
                 }
               }
             }
+            else if (this.lstTransferingWifiRecordFile != null)
+            {
+              this.lstTransferingWifiRecordFile.received = this.transferingWifiRecordFile.received;
+            }
           }
         }
       }
@@ -200,9 +204,9 @@ namespace evvoria
           }
           else if (objstruct.t == AFAWifiRecorderActionType.AFAWifiRecorderActionGetInfoByIdx)
           {
-            ushort recordIdx = binaryReader.ReadUInt16();
-            uint startOffset = binaryReader.ReadUInt32();
-            uint length = binaryReader.ReadUInt32();
+            ushort recordIdx = binaryReader?.ReadUInt16() ?? 0;
+            uint startOffset = binaryReader?.ReadUInt32() ?? 0U;
+            uint length = binaryReader?.ReadUInt32() ?? 0U;
             if (startOffset != 0U && length != 0U)
             {
               this.infoMap[recordIdx] = new WifiRecordFile(recordIdx, startOffset, length);
@@ -284,7 +288,6 @@ namespace evvoria
                 }
               }
               this.transferingWifiRecordFile.received = contiguous;
-              this.lstTransferingWifiRecordFile.received = contiguous;
               if (this.transferingWifiRecordFile.length > this.transferingWifiRecordFile.received)
               {
                 PenCtrl penCtrl2;

@@ -134,7 +134,7 @@ namespace norreno.Code
             catch (ProduceException<Null, string> e)
             {
                 Console.WriteLine($"Delivery failed: {e.Error.Reason}");
-
+                throw;
             }
         }
 
@@ -284,6 +284,11 @@ namespace norreno.Code
                             throw ex;
                         }
                     }
+                    if (cacheCount > 0 && Handler != null)
+                    {
+                        await Handler(this, null, cacheList);
+                    }
+                    ConsumerCancelToken.Token.ThrowIfCancellationRequested();
                 }
 
             }
