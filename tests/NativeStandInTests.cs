@@ -15,7 +15,15 @@ namespace norreno.Tests
             Assert.Equal(ERROR_CODE.ERROR_LICENSE_VALIDATION_FAILED, hid.Start());
             hid.Stop();
         }
+    }
 
+    /// <summary>
+    /// Runs after the other collections (see SecondProgramLast): the second program started here stays in the
+    /// program's Kafka consumer group when it ends, and the broker holds that group's forwarding until it drops it.
+    /// </summary>
+    [Collection("second program")]
+    public class SecondProgramTests
+    {
         [Fact]
         public void ConsoleCloseFreesThePenSdk()
         {

@@ -1,12 +1,24 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using Xunit.Abstractions;
+
+[assembly: TestCollectionOrderer("norreno.Tests.SecondProgramLast", "norreno.Tests")]
 
 namespace norreno.Tests
 {
+    /// <summary>
+    /// Runs the collections in the order they are found, the one that starts a second program last.
+    /// </summary>
+    public class SecondProgramLast : ITestCollectionOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections) => testCollections.OrderBy(c => c.DisplayName == "second program");
+    }
+
     /// <summary>
     /// The tests share the program's statics and services: the program is started once, as Program.Main does,
     /// and its console log is kept for the tests to read.
