@@ -185,13 +185,13 @@ namespace evvoria
         lock (this.thisLock)
         {
           MemoryStream memoryStream = new MemoryStream();
-          BinaryReader2 binaryReader = null;
+          BigEndianBinaryReader binaryReader = null;
           if (objstruct.datalen > 0U)
           {
             byte[] rawData = new byte[objstruct.datalen];
             System.Runtime.InteropServices.Marshal.Copy((IntPtr)(void*)objstruct.pData, rawData, 0, (int)objstruct.datalen);
             memoryStream = new MemoryStream(rawData);
-            binaryReader = new BinaryReader2(memoryStream);
+            binaryReader = new BigEndianBinaryReader(memoryStream);
           }
           if (objstruct.t == AFAWifiRecorderActionType.AFAWifiRecorderActionGetCnt)
           {

@@ -6,9 +6,9 @@ namespace evvoria
     /// <summary>
     /// Reads the numbers of the pen's recorder data, which are big-endian.
     /// </summary>
-    class BinaryReader2 : BinaryReader
+    class BigEndianBinaryReader : BinaryReader
     {
-        public BinaryReader2(Stream stream) : base(stream) { }
+        public BigEndianBinaryReader(Stream stream) : base(stream) { }
 
         public override ushort ReadUInt16()
         {
