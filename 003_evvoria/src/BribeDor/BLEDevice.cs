@@ -240,7 +240,7 @@ namespace BribeDor
             }
             catch (Exception e)
             {
-                _Util.Logg(string.Format("{0} {1}", e.Message, e.StackTrace), 5);
+                _Util.Log(string.Format("{0} {1}", e.Message, e.StackTrace), 5);
             }
         }
 
@@ -263,7 +263,7 @@ namespace BribeDor
             }
             catch (Exception e)
             {
-                _Util.Logg(string.Format("{0} {1}", e.Message, e.StackTrace), 5);
+                _Util.Log(string.Format("{0} {1}", e.Message, e.StackTrace), 5);
             }
         }
 
@@ -289,7 +289,7 @@ namespace BribeDor
             }
             catch (Exception e)
             {
-                _Util.Logg(string.Format("{0} {1}", e.Message, e.StackTrace), 5);
+                _Util.Log(string.Format("{0} {1}", e.Message, e.StackTrace), 5);
             }
         }
         public void UpdateSection(EntitySection section)
@@ -310,7 +310,7 @@ namespace BribeDor
             }
             catch (Exception e)
             {
-                _Util.Logg(string.Format("{0} {1}", e.Message, e.StackTrace), 5);
+                _Util.Log(string.Format("{0} {1}", e.Message, e.StackTrace), 5);
             }
         }
         public void DeleteSection(EntitySection section)
@@ -327,7 +327,7 @@ namespace BribeDor
             }
             catch (Exception e)
             {
-                _Util.Logg(string.Format("{0} {1}", e.Message, e.StackTrace), 5);
+                _Util.Log(string.Format("{0} {1}", e.Message, e.StackTrace), 5);
             }
         }
 
@@ -386,15 +386,15 @@ namespace BribeDor
             }
             catch (Exception e)
             {
-                _Util.Logg(string.Format("{0} {1}", e.Message, e.StackTrace), 5);
+                _Util.Log(string.Format("{0} {1}", e.Message, e.StackTrace), 5);
             }
         }
 
         public static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            _Util.Logg((e.ExceptionObject as Exception).StackTrace, 2);
-            _Util.Logg((e.ExceptionObject as Exception).Message, 2);
-            _Util.Frush();
+            _Util.Log((e.ExceptionObject as Exception).StackTrace, 2);
+            _Util.Log((e.ExceptionObject as Exception).Message, 2);
+            _Util.Flush();
         }
 
         public enum DEVICE_TYPE
@@ -541,7 +541,7 @@ namespace BribeDor
                         nextCommand();
                     }
                 }
-                _Util.Logg(string.Format("{0} setState={1}", Util.LongMac2String(longmac), state), 3);
+                _Util.Log(string.Format("{0} setState={1}", Util.LongMac2String(longmac), state), 3);
             }
             
         }
@@ -585,7 +585,7 @@ namespace BribeDor
             Log(string.Format("onCreateOfflineData {0}", objstruct.toString()));
             if (qEntitySectionCollection == null)
             {
-                _Util.Logg(string.Format("{0} {1}", _Util.LongMac2String(longmac), string.Format("section null but received pkt? {0}", objstruct.toString()),3), 2);
+                _Util.Log(string.Format("{0} {1}", _Util.LongMac2String(longmac), string.Format("section null but received pkt? {0}", objstruct.toString()),3), 2);
                 return true;
             }
 
@@ -1121,7 +1121,7 @@ namespace BribeDor
                 }
             }
         }
-        public void WokringModeChanged()
+        public void WorkingModeChanged()
         {
             if (bBatchUpdate)
             {
@@ -1129,7 +1129,7 @@ namespace BribeDor
             }
         }
 
-        public void WokringModeReceived(int mode)
+        public void WorkingModeReceived(int mode)
         {
             if (bBatchUpdate)
             {
@@ -1197,7 +1197,7 @@ namespace BribeDor
 
         public void Log(string s)
         {
-            _Util.Logg(string.Format("{0} {1}", _Util.LongMac2String(longmac), s),2);
+            _Util.Log(string.Format("{0} {1}", _Util.LongMac2String(longmac), s),2);
         }
 
         private int totalOfflineDotCnt = 0;

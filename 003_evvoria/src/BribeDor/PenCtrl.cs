@@ -204,12 +204,12 @@ namespace BribeDor
                         dev.postTaskAfterOffline();
                         break;
                     case PenLinkCode.WorkingMode:
-                        dev.WokringModeReceived(br.ReadByte());
+                        dev.WorkingModeReceived(br.ReadByte());
                         break;
                     case PenLinkCode.WorkingModeChanged:
                         AFE_SetWorkingModeResult_ changed = new AFE_SetWorkingModeResult_ { result = br.ReadByte() };
                         dataUpdater?.reportStatus(dev.longmac, BLEDataSessionStatus.WokringModeChanged, changed.result);
-                        dev.WokringModeChanged();
+                        dev.WorkingModeChanged();
                         break;
                     case PenLinkCode.OverlayCnt:
                         dev.UpdateDeviceOverlayCnt((int)br.ReadUInt32());
@@ -385,7 +385,7 @@ namespace BribeDor
 
         public void AFAP_free()
         {
-            Util.Logg("AFAP_free", 3);
+            Util.Log("AFAP_free", 3);
             foreach (BLEDevice dev in devices.Values)
             {
                 if (dev.state == 1)
@@ -393,7 +393,7 @@ namespace BribeDor
                 dev.closeDB();
             }
             NetCoreServerImpl.Instance.Stop();
-            Util.Frush();
+            Util.Flush();
         }
     }
 }

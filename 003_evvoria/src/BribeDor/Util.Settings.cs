@@ -23,7 +23,7 @@ namespace BribeDor
         private static StreamWriter logWriter;
         private static readonly Random random = new Random();
 
-        public static void Logg(string s, int level)
+        public static void Log(string s, int level)
         {
             string line = string.Format("{0} [{1}] {2}", DateTime.Now.ToString("MMdd HH:mm:ss.fff"), level, s);
             Console.WriteLine(line);
@@ -39,7 +39,7 @@ namespace BribeDor
             }
         }
 
-        public static void Frush()
+        public static void Flush()
         {
             lock (lckLog)
             {

@@ -108,8 +108,8 @@ namespace norreno.Code
             Topic = topic;
             formMain = _formMain;
 
-            var PedProducerConfig = new ProducerConfig { BootstrapServers = Form1.KafkaServerUrl };
-            SendProducer = new ProducerBuilder<Null, string>(PedProducerConfig).Build();
+            var producerConfig = new ProducerConfig { BootstrapServers = Form1.KafkaServerUrl };
+            SendProducer = new ProducerBuilder<Null, string>(producerConfig).Build();
 
             Handler = handler;
             NeedRedis = needRedis;

@@ -124,7 +124,7 @@ namespace evvoria.NetCoreServer
 
     public void Log(string s)
     {
-      _Util.Logg(macWithColon + " " + idstr +" "+ s, 2);
+      _Util.Log(macWithColon + " " + idstr +" "+ s, 2);
     }
 
     protected override void OnError(SocketError error)
@@ -189,7 +189,7 @@ namespace evvoria.NetCoreServer
         if (!((EchoSession)session.Value).isValid || now - ((EchoSession)session.Value).dtLastPing > timeout)
         {
           // 關閉不活躍的連接
-          _Util.Logg( ((EchoSession)session.Value).macWithColon +" "+ ((EchoSession)session.Value).idstr + " ina clean", 2);
+          _Util.Log( ((EchoSession)session.Value).macWithColon +" "+ ((EchoSession)session.Value).idstr + " ina clean", 2);
             ((EchoSession)session.Value).disconnectDevice();
         }
       }
@@ -246,7 +246,7 @@ namespace evvoria.NetCoreServer
         {
           ((EchoSession)session).disconnectDevice();
         }else{
-          _Util.Logg(originalSessionId+" session not found", 2);
+          _Util.Log(originalSessionId+" session not found", 2);
         }
       }
     }
@@ -278,7 +278,7 @@ namespace evvoria.NetCoreServer
 
     protected override void OnError(SocketError error)
     {
-      _Util.Logg($"ServerOnError {error}", 2);
+      _Util.Log($"ServerOnError {error}", 2);
     }
   }
 }
