@@ -42,9 +42,7 @@ namespace DemoServerUtil
         public static ulong StringMac2Long(string mac)
         {
             string hex = mac.Replace(":", "");
-            UInt64 value = ulong.Parse(hex, System.Globalization.NumberStyles.HexNumber);
-
-            return value;
+            return ulong.Parse(hex, System.Globalization.NumberStyles.HexNumber);
         }
 
         public static void registerExitCallback()

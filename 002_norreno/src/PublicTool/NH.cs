@@ -24,7 +24,7 @@ namespace PublicTool
             {
                 if (!NH.isWeb.HasValue)
                 {
-                    NH.isWeb = new bool?(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile.Equals(AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "web.config"));
+                    NH.isWeb = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile.Equals(AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "web.config");
                 }
 
                 return NH.isWeb.Value;

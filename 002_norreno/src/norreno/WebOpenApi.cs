@@ -30,9 +30,8 @@ namespace norreno
 
             }
 
-            ReqModel model = new ReqModel { data = request_data };
             ///开始调用API函数
-            string noexitem = WebTool.StartApi(dicMethod, apiname, request_data, (WebTool.ApiResult apiResult) =>
+            return WebTool.StartApi(dicMethod, apiname, request_data, (WebTool.ApiResult apiResult) =>
             {
                 return ExtClass.ObjectToJsonString(new
                 {
@@ -42,8 +41,6 @@ namespace norreno
                     objdata = apiResult.Data
                 });
             });
-
-            return noexitem;
         }
     }
 }

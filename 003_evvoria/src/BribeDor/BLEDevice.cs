@@ -122,9 +122,8 @@ namespace BribeDor
                 }
                 else
                 {
-                    string createTableQuery = queryCreate;
                     // 建表
-                    using (SQLiteCommand createCommand = new SQLiteCommand(createTableQuery, connection))
+                    using (SQLiteCommand createCommand = new SQLiteCommand(queryCreate, connection))
                     {
                         createCommand.ExecuteNonQuery();
                     }
@@ -160,10 +159,8 @@ namespace BribeDor
                 while (reader.Read())
                 {
                     // 获取当前行的特定列值
-                    int id = reader.GetInt32(0);
-                    dvId = id;
-                    int valOnlineOffset = reader.GetInt32(1);
-                    dbOnlineOffset = valOnlineOffset;
+                    dvId = reader.GetInt32(0);
+                    dbOnlineOffset = reader.GetInt32(1);
                     string mac = reader.GetString(2);
                     if (!reader.IsDBNull(3))
                     {
@@ -451,7 +448,7 @@ namespace BribeDor
                             }
                         }
                         catch (Exception e) { }
-                        pktStreamWriterName = string.Format($"pktsdk{_Util.RandomString(5)}{DateTime.Now.ToString("MMddhhmmssfff")}.txt");
+                        pktStreamWriterName = $"pktsdk{_Util.RandomString(5)}{DateTime.Now.ToString("MMddhhmmssfff")}.txt";
                         try
                         {
                             pktStreamWriter = new StreamWriter($"logs\\" + pktStreamWriterName, false);
@@ -460,7 +457,7 @@ namespace BribeDor
                         {
                             try
                             {
-                                pktStreamWriterName = string.Format($"pktsdk{_Util.RandomString(5)}{DateTime.Now.ToString("MMddhhmmssfff")}.txt");
+                                pktStreamWriterName = $"pktsdk{_Util.RandomString(5)}{DateTime.Now.ToString("MMddhhmmssfff")}.txt";
                                 pktStreamWriter = new StreamWriter($"logs\\" + pktStreamWriterName, false);
                             }
                             catch (Exception e1) { }
@@ -554,7 +551,7 @@ namespace BribeDor
             {
 
                 try { 
-                string outputString = string.Format($"{DateTime.Now.ToString("MMdd HH:mm:ss:fff")} {longmac.ToString("X12")} {_Util.ByteArrayToString(rawPkt)}");
+                string outputString = $"{DateTime.Now.ToString("MMdd HH:mm:ss:fff")} {longmac.ToString("X12")} {_Util.ByteArrayToString(rawPkt)}";
                     pktStreamWriter.WriteLine(outputString);
                 }
                 catch (Exception e) { }
@@ -1114,8 +1111,7 @@ namespace BribeDor
                         }
                         else
                         {
-                            int off = offset;
-                            UpdateDeviceOnlineOffset(off);
+                            UpdateDeviceOnlineOffset(offset);
                         }
                     }
                 }
@@ -1191,7 +1187,7 @@ namespace BribeDor
 
         public bool startwait()
         {
-            bool singled = stopWaitHandle.WaitOne(5000);
+            stopWaitHandle.WaitOne(5000);
             return dbOnlineOffset == 0;
         }
 

@@ -22,7 +22,7 @@ namespace evvoria
         public uint resv1;
         public uint resv2;
         public uint received = 0;
-        public byte[] totalbytes = new byte[0] { };
+        public byte[] totalbytes = new byte[0];
         public WifiRecordFile(ushort idx, uint startOffset, uint length)
         {
           this.idx = idx;
@@ -31,8 +31,7 @@ namespace evvoria
         }
         public static WifiRecordFile Copy(WifiRecordFile mWifiRecordFile)
         {
-          WifiRecordFile wifiRecordFile = new WifiRecordFile(mWifiRecordFile.idx, mWifiRecordFile.startOffset, mWifiRecordFile.length);
-          return wifiRecordFile;
+          return new WifiRecordFile(mWifiRecordFile.idx, mWifiRecordFile.startOffset, mWifiRecordFile.length);
         }
       }
 
@@ -110,8 +109,7 @@ namespace evvoria
             {
               if (this.transferingWifiRecordFile.length - this.transferingWifiRecordFile.received != 0)
               {
-                PenCtrl penCtrl;
-                if (this.super.TryGetTarget(out penCtrl))
+                if (this.super.TryGetTarget(out PenCtrl penCtrl))
                 {
                   if (this.retryCnt > 0)
                   {
@@ -120,14 +118,11 @@ namespace evvoria
                   }
                   else
                   {
-                    List<uint> offsets = (from key in this.downloadFileBlocks.Keys
-                                       orderby key
-                                       select key).ToList<uint>();
+                    List<uint> offsets = this.downloadFileBlocks.Keys.OrderBy(key => key).ToList();
                     byte[] fileData = new byte[0];
                     foreach (uint offset in offsets)
                     {
-                      fileData = (from b in fileData.Concat(this.downloadFileBlocks[offset])
-                               select b).ToArray<byte>();
+                      fileData = fileData.Concat(this.downloadFileBlocks[offset]).ToArray();
                     }
                     this.iBribeDorMediaPlayer.MediaPlayerEnqueueEvent(new MediaPlayerBusEvent(this.macstr, AFE_MediaPlayer_EVENT_TYPE.MediaPlayerEventDownloadErrorTimeout, this.transferingWifiRecordFile.idx, fileData));
                     this.resetDownloadCache();
@@ -189,7 +184,7 @@ namespace evvoria
           if (objstruct.datalen > 0U)
           {
             byte[] rawData = new byte[objstruct.datalen];
-            System.Runtime.InteropServices.Marshal.Copy((IntPtr)(void*)objstruct.pData, rawData, 0, (int)objstruct.datalen);
+            System.Runtime.InteropServices.Marshal.Copy((IntPtr)objstruct.pData, rawData, 0, objstruct.datalen);
             memoryStream = new MemoryStream(rawData);
             binaryReader = new BigEndianBinaryReader(memoryStream);
           }
@@ -197,7 +192,7 @@ namespace evvoria
           {
             if (binaryReader != null)
             {
-              int count = (int)binaryReader.ReadUInt16();
+              int count = binaryReader.ReadUInt16();
               this.cnt = count;
               this.iBribeDorMediaPlayer.MediaPlayerEnqueueEvent(new MediaPlayerBusEvent(this.macstr, AFE_MediaPlayer_EVENT_TYPE.MediaPlayerEventRecorderFileCnt, count, null));
             }
@@ -210,8 +205,7 @@ namespace evvoria
             if (startOffset != 0U && length != 0U)
             {
               this.infoMap[recordIdx] = new WifiRecordFile(recordIdx, startOffset, length);
-              PenCtrl penCtrl;
-              if (this.super.TryGetTarget(out penCtrl))
+              if (this.super.TryGetTarget(out PenCtrl penCtrl))
               {
                 if (this.actionAfterFectchRecordInfo == 1)
                 {
@@ -227,15 +221,15 @@ namespace evvoria
             {
               if (this.actionAfterFectchRecordInfo == 1)
               {
-                this.iBribeDorMediaPlayer.MediaPlayerEnqueueEvent(new MediaPlayerBusEvent(this.macstr, AFE_MediaPlayer_EVENT_TYPE.MediaPlayerEventPlayErrorInfo, (int)recordIdx, null));
+                this.iBribeDorMediaPlayer.MediaPlayerEnqueueEvent(new MediaPlayerBusEvent(this.macstr, AFE_MediaPlayer_EVENT_TYPE.MediaPlayerEventPlayErrorInfo, recordIdx, null));
               }
               else if (this.actionAfterFectchRecordInfo == 2)
               {
-                this.iBribeDorMediaPlayer.MediaPlayerEnqueueEvent(new MediaPlayerBusEvent(this.macstr, AFE_MediaPlayer_EVENT_TYPE.MediaPlayerEventDownloadErrorInfo, (int)recordIdx, null));
+                this.iBribeDorMediaPlayer.MediaPlayerEnqueueEvent(new MediaPlayerBusEvent(this.macstr, AFE_MediaPlayer_EVENT_TYPE.MediaPlayerEventDownloadErrorInfo, recordIdx, null));
               }
               else
               {
-                this.iBribeDorMediaPlayer.MediaPlayerEnqueueEvent(new MediaPlayerBusEvent(this.macstr, AFE_MediaPlayer_EVENT_TYPE.MediaPlayerEventPlayerErr, (int)recordIdx, null));
+                this.iBribeDorMediaPlayer.MediaPlayerEnqueueEvent(new MediaPlayerBusEvent(this.macstr, AFE_MediaPlayer_EVENT_TYPE.MediaPlayerEventPlayerErr, recordIdx, null));
               }
             }
             this.actionAfterFectchRecordInfo = 0;
@@ -261,8 +255,8 @@ namespace evvoria
               {
                 available = 0L;
               }
-              byte[] blockData = binaryReader.ReadBytes((int)Math.Min((long)blockLength, available));
-              if (this.transferingWifiRecordFile == null || fileIdx != (ushort)this.transferingWifiRecordFile.idx)
+              byte[] blockData = binaryReader.ReadBytes((int)Math.Min(blockLength, available));
+              if (this.transferingWifiRecordFile == null || fileIdx != this.transferingWifiRecordFile.idx)
               {
                 return;
               }
@@ -271,16 +265,14 @@ namespace evvoria
                 return;
               }
               this.downloadFileBlocks[blockOffset] = blockData;
-              List<uint> offsets = (from key in this.downloadFileBlocks.Keys
-                                 orderby key
-                                 select key).ToList<uint>();
+              List<uint> offsets = this.downloadFileBlocks.Keys.OrderBy(key => key).ToList();
               this.lstTransferingWifiRecordFile = new WifiRecordFile(fileIdx, this.transferingWifiRecordFile.startOffset, this.transferingWifiRecordFile.length);
               uint contiguous = 0U;
-              for (int i = 0; i < offsets.Count<uint>(); i++)
+              for (int i = 0; i < offsets.Count; i++)
               {
                 if (offsets[i] == contiguous)
                 {
-                  contiguous += 4096U;
+                  contiguous += PenCtrl.RecordBlockSize;
                 }
                 else
                 {
@@ -290,19 +282,17 @@ namespace evvoria
               this.transferingWifiRecordFile.received = contiguous;
               if (this.transferingWifiRecordFile.length > this.transferingWifiRecordFile.received)
               {
-                PenCtrl penCtrl2;
-                if (this.super.TryGetTarget(out penCtrl2))
+                if (this.super.TryGetTarget(out PenCtrl penCtrl))
                 {
-                  penCtrl2.AFAP_RequestRecorderDownloadFile(this.macstr, this.transferingWifiRecordFile);
+                  penCtrl.AFAP_RequestRecorderDownloadFile(this.macstr, this.transferingWifiRecordFile);
                 }
               }
               else
               {
-                byte[] fileData = new byte[0] { };
+                byte[] fileData = new byte[0];
                 foreach (uint offset in offsets)
                 {
-                  fileData = (from b in fileData.Concat(this.downloadFileBlocks[offset])
-                            select b).ToArray<byte>();
+                  fileData = fileData.Concat(this.downloadFileBlocks[offset]).ToArray();
                 }
                 this.transferingWifiRecordFile = null;
                 this.resetDownloadCache();
@@ -341,7 +331,7 @@ namespace evvoria
               if (binaryReader != null)
               {
                 ushort allowBtnRecord = binaryReader.ReadUInt16();
-                this.iBribeDorMediaPlayer.MediaPlayerEnqueueEvent(new MediaPlayerBusEvent(this.macstr, AFE_MediaPlayer_EVENT_TYPE.MediaPlayerEventRecorderGetAllowBtnRecord, (int)allowBtnRecord, null));
+                this.iBribeDorMediaPlayer.MediaPlayerEnqueueEvent(new MediaPlayerBusEvent(this.macstr, AFE_MediaPlayer_EVENT_TYPE.MediaPlayerEventRecorderGetAllowBtnRecord, allowBtnRecord, null));
               }
             }
           }

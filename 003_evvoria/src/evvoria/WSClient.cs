@@ -30,8 +30,7 @@ namespace evvoria
 
     public void connect()
     {
-      byte[] macBytes = (from x in BitConverter.GetBytes(mac).Take(6)
-                      select x).Reverse().ToArray<byte>();
+      byte[] macBytes = BitConverter.GetBytes(mac).Take(6).Reverse().ToArray();
       mWebSocket = new WebSocket(_Util.WSServerPath);
       this.mWebSocket.OnOpen += delegate(object sender, EventArgs e)
       {
@@ -40,8 +39,7 @@ namespace evvoria
                     171,
                     186
         };
-        byte[] bytes = (from x in header.Concat(macBytes)
-                        select x).ToArray<byte>();
+        byte[] bytes = header.Concat(macBytes).ToArray();
         this.mWebSocket.Send(bytes);
       };
       mWebSocket.OnMessage += delegate (object sender, MessageEventArgs e)
@@ -55,13 +53,11 @@ namespace evvoria
       };
       this.mWebSocket.OnError += delegate(object sender, WebSocketSharp.ErrorEventArgs e)
       {
-        string format = "[WebSocket Error] {0}";
-        Console.WriteLine(format, e.Message);
+        Console.WriteLine("[WebSocket Error] {0}", e.Message);
       };
       this.mWebSocket.OnClose += delegate(object sender, CloseEventArgs e)
       {
-        string format = "[WebSocket Close ({0})] {1}";
-        Console.WriteLine(format, e.Code, e.Reason);
+        Console.WriteLine("[WebSocket Close ({0})] {1}", e.Code, e.Reason);
       };
       this.mWebSocket.Connect();
     }

@@ -129,7 +129,7 @@ namespace norreno.Code
         {
             try
             {
-                var dr = await SendProducer.ProduceAsync(Topic, new Message<Null, string> { Value = message });
+                await SendProducer.ProduceAsync(Topic, new Message<Null, string> { Value = message });
             }
             catch (ProduceException<Null, string> e)
             {

@@ -28,7 +28,7 @@ namespace evvoria.NetCoreServer
 
     public void onServerDisconnected()
     {
-      byte[] identifierBytes = (from v in _Util.StringToByteArray("ABBA" + idlong.ToString("X12") + "DCEE").Concat(System.Text.Encoding.Default.GetBytes(this.idstr.ToString())) select v).ToArray<byte>();
+      byte[] identifierBytes = _Util.StringToByteArray("ABBA" + idlong.ToString("X12") + "DCEE").Concat(System.Text.Encoding.Default.GetBytes(this.idstr)).ToArray();
       PenCtrl.Instance.AFAP_ReceivedData(idlong.ToString("X12"), identifierBytes.Length, identifierBytes);
     }
 
@@ -83,19 +83,17 @@ namespace evvoria.NetCoreServer
               bNotifyConnected = false;
               if (data.Length == 8)
               {
-                macstring = _Util.ByteArrayToString((from x in data.Skip<byte>(2)
-                                                     select x).ToArray<byte>());
+                macstring = _Util.ByteArrayToString(data.Skip(2).ToArray());
                 Log($"OnWsReceived {_Util.ByteArrayToString(msg.rawData)} sescnt={Server.ConnectedSessions}");
-                byte[] bytes = (from x in data.Concat(new byte[]{0xEF,0xAB})
-                                                                  select x).ToArray<byte>();
+                byte[] bytes = data.Concat(new byte[]{0xEF,0xAB}).ToArray();
                 SendBinaryAsync(bytes, 0, bytes.Length);
               }
               else if (data.Length == 22)
               {
-                macstring = System.Text.Encoding.ASCII.GetString((from x in data.Skip(6).Take(12) select x).ToArray<byte>());
+                macstring = System.Text.Encoding.ASCII.GetString(data.Skip(6).Take(12).ToArray());
               }
               idlong = _Util.StringMac2Long(macstring);
-              byte[] identifierBytes = (from v in data.Concat(System.Text.Encoding.Default.GetBytes(Id.ToString())) select v).ToArray<byte>();
+              byte[] identifierBytes = data.Concat(System.Text.Encoding.Default.GetBytes(Id.ToString())).ToArray();
 
               PenCtrl.Instance.AFAP_ReceivedData(macstring, identifierBytes.Length, identifierBytes);
             }
@@ -105,16 +103,15 @@ namespace evvoria.NetCoreServer
               && data[8] == 0xDC && data[9] == 0xEC)
           {
             Log($"OnWsReceived {_Util.ByteArrayToString(msg.rawData)} received close");
-            byte[] macbytes = (from b in BitConverter.GetBytes(this.idlong).Take(6)
-                               select b).Reverse().ToArray<byte>();
+            byte[] macbytes = BitConverter.GetBytes(this.idlong).Take(6).Reverse().ToArray();
             string mac2charStr = _Util.ByteArrayToString( macbytes);
-            byte[] identifierBytes = (from v in data.Concat(System.Text.Encoding.Default.GetBytes(Id.ToString())) select v).ToArray<byte>();
+            byte[] identifierBytes = data.Concat(System.Text.Encoding.Default.GetBytes(Id.ToString())).ToArray();
             PenCtrl.Instance.AFAP_ReceivedData(mac2charStr, identifierBytes.Length, identifierBytes);
           }
         }
         else
         {
-          byte[] macbytes = (from x in BitConverter.GetBytes(idlong).Take(6) select x).Reverse().ToArray();
+          byte[] macbytes = BitConverter.GetBytes(idlong).Take(6).Reverse().ToArray();
           string mac2charStr = _Util.ByteArrayToString( macbytes);
           PenCtrl.Instance.AFAP_ReceivedData(mac2charStr, data.Length, data);
         }
@@ -253,8 +250,7 @@ namespace evvoria.NetCoreServer
 
     protected override TcpSession CreateSession()
     {
-      EchoSession tcpSession = new EchoSession((WsServer)this);
-      return tcpSession;
+      return new EchoSession(this);
     }
 
     protected override void OnConnected(TcpSession session)
