@@ -706,12 +706,12 @@ namespace BribeDor
                 isStable = false;
                 isFree = false;
                 // 創建 Timer 對象
-                timer = new Timer(_ => fireMyCode());
+                timer = new Timer(_ => onPenFree());
                 restartTimer();  // 開始計時
             }
         }
         
-        private void fireMyCode()
+        private void onPenFree()
         {
             if (timer == null)
                 return;
