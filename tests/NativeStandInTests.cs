@@ -32,10 +32,12 @@ namespace norreno.Tests
             program.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
             program.BeginOutputReadLine();
             program.BeginErrorReadLine();
-            for (int i = 0; i < 600 && !output.ToString().Contains("USB pen service"); i++) System.Threading.Thread.Sleep(50);
+            string text() { lock (output) return output.ToString(); }
+            for (int i = 0; i < 600 && !text().Contains("USB pen service"); i++) System.Threading.Thread.Sleep(50);
             Process.Start("kill", "-HUP " + program.Id).WaitForExit();
             Assert.True(program.WaitForExit(20000));
-            Assert.Contains("AFAP_free", output.ToString());
+            program.WaitForExit(); // and its output read to the end
+            Assert.Contains("AFAP_free", text());
         }
     }
 }
