@@ -21,7 +21,7 @@ namespace norreno.Tests
     /// Runs after the other collections (see SecondProgramLast): the second program started here stays in the
     /// program's Kafka consumer group when it ends, and the broker holds that group's forwarding until it drops it.
     /// </summary>
-    [Collection("second program")]
+    [Collection(SecondProgramLast.Collection)]
     public class SecondProgramTests
     {
         [Fact]

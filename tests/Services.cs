@@ -16,7 +16,9 @@ namespace norreno.Tests
     /// </summary>
     public class SecondProgramLast : ITestCollectionOrderer
     {
-        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections) => testCollections.OrderBy(c => c.DisplayName == "second program");
+        public const string Collection = "second program";
+
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections) => testCollections.OrderBy(c => c.DisplayName == Collection);
     }
 
     /// <summary>
